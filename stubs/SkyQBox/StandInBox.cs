@@ -69,9 +69,9 @@ namespace SkyQBox
 
         private void ServeHttp()
         {
-            try
+            while (_http.IsListening)
             {
-                while (true)
+                try
                 {
                     var context = _http.GetContext();
                     var found = context.Request.Url.AbsolutePath == "/as/system/information";
@@ -83,10 +83,10 @@ namespace SkyQBox
                     context.Response.OutputStream.Write(body);
                     context.Response.Close();
                 }
-            }
-            catch (Exception) when (!_http.IsListening)
-            {
-                // stopped
+                catch (Exception)
+                {
+                    // stopped, or the asker went away
+                }
             }
         }
 
@@ -104,7 +104,7 @@ namespace SkyQBox
                     new Thread(() => ServeRemote(client, port)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
                 // stopped
             }
