@@ -66,6 +66,19 @@ namespace Zenvatix.SimplSharp.Sky.Tests
             return box;
         }
 
+        private static void WithBox(string modelNumber, Action<StandInBox> test)
+        {
+            var box = StartBox(modelNumber);
+            try
+            {
+                test(box);
+            }
+            finally
+            {
+                box.Stop();
+            }
+        }
+
         private SkyQClient StartConnectedClient(ushort holdTime, ushort repeatPeriod)
         {
             var client = StartClient(holdTime, repeatPeriod);
@@ -117,8 +130,7 @@ namespace Zenvatix.SimplSharp.Sky.Tests
         [Fact]
         public void PowerKeyReachesTheBoxAndPutsItInStandby()
         {
-            var box = StartBox("Q112.000.21.00L");
-            try
+            WithBox("Q112.000.21.00L", box =>
             {
                 var client = StartConnectedClient(0, 0);
                 client.SendCmd(0);
@@ -128,18 +140,13 @@ namespace Zenvatix.SimplSharp.Sky.Tests
                 Assert.True(box.ActiveStandby);
                 Assert.Equal(0, client.PowerIsOn);
                 Assert.Equal(1, client.IsCommunicationOk());
-            }
-            finally
-            {
-                box.Stop();
-            }
+            });
         }
 
         [Fact]
         public void HeldKeyRepeatsBeforeOneRelease()
         {
-            var box = StartBox("Q112.000.21.00L");
-            try
+            WithBox("Q112.000.21.00L", box =>
             {
                 var client = StartConnectedClient(500, 100);
                 client.SendCmd(20);
@@ -150,34 +157,24 @@ namespace Zenvatix.SimplSharp.Sky.Tests
                 Assert.True(events.Length >= 4, "several key-downs");
                 Assert.All(events.Take(events.Length - 1), e => Assert.True(e.Down));
                 Assert.False(events.Last().Down);
-            }
-            finally
-            {
-                box.Stop();
-            }
+            });
         }
 
         [Fact]
         public void ModelBelow60GetsItsKeysOn5900()
         {
-            var box = StartBox("Q50.000.21.00L");
-            try
+            WithBox("Q50.000.21.00L", box =>
             {
                 StartConnectedClient(0, 0).SendCmd(0);
                 WaitFor(() => box.KeyEvents.Length == 2);
                 Assert.All(box.KeyEvents, e => Assert.Equal(5900, e.Port));
-            }
-            finally
-            {
-                box.Stop();
-            }
+            });
         }
 
         [Fact]
         public void KeysAreRefusedOnceTheTrialExpires()
         {
-            var box = StartBox("Q112.000.21.00L");
-            try
+            WithBox("Q112.000.21.00L", box =>
             {
                 var client = StartConnectedClient(0, 0);
                 // The trial timer's own callback, an hour early.
@@ -188,11 +185,7 @@ namespace Zenvatix.SimplSharp.Sky.Tests
                 Thread.Sleep(500);
                 Assert.Empty(box.KeyEvents);
                 Assert.False(box.ActiveStandby);
-            }
-            finally
-            {
-                box.Stop();
-            }
+            });
         }
     }
 }
