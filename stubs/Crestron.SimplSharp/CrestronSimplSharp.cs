@@ -44,7 +44,7 @@ namespace Crestron.SimplSharp
 
     public delegate void CTimerCallbackFunction(object userSpecific);
 
-    public class CTimer : IDisposable
+    public class CTimer
     {
         private readonly Timer _timer;
         private readonly long _repeatPeriod;
