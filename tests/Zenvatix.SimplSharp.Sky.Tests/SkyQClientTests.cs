@@ -128,6 +128,23 @@ namespace Zenvatix.SimplSharp.Sky.Tests
         }
 
         [Fact]
+        public void LossOfABoxInStandbyIsReported()
+        {
+            var box = StartBox("Q112.000.21.00L");
+            try
+            {
+                StartConnectedClient(0, 0).SendCmd(0);
+                WaitFor(() => box.ActiveStandby);
+            }
+            finally
+            {
+                box.Stop();
+            }
+
+            WaitFor(() => Events.Contains("found 0 _ _"), 12);
+        }
+
+        [Fact]
         public void PowerKeyReachesTheBoxAndPutsItInStandby()
         {
             WithBox("Q112.000.21.00L", box =>

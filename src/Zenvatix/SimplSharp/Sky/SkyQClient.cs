@@ -185,10 +185,12 @@ namespace Zenvatix.SimplSharp.Sky
                         return;
                     }
                 }
+                var sent = false;
                 try
                 {
                     _cCriticalSecSkySend.Enter();
                     _skyState.SendCommand(skyCmd);
+                    sent = true;
                 }
                 catch (Exception ex)
                 {
@@ -198,10 +200,12 @@ namespace Zenvatix.SimplSharp.Sky
                 {
                     _cCriticalSecSkySend.Leave();
                 }
-                //only update power state internally if the response was a power toggle
-                if (skyCmd == SkyRemoteKey.Power)
+                //only update power state internally if a power toggle was sent
+                if (sent && skyCmd == SkyRemoteKey.Power)
                 {
+                    _cCriticalSecPollSky.Enter();   // the poll timer sets the same flag
                     _simplDevicePower = !_simplDevicePower;
+                    _cCriticalSecPollSky.Leave();
                     //Trigger state changed event
                     TriggerPowerStateChangedEvent();
                 }
@@ -278,12 +282,15 @@ namespace Zenvatix.SimplSharp.Sky
                         const string disconnected = "Zenvatix.Simpl.SkyQ Client: Disconnected from server.";
                         ErrorLog.Warn(disconnected);
                     }
-                    if (_simplDevicePower)
+                    if (!_initialisedBoxName)
                     {
-                        _simplDevicePower = false;
                         FireDeviceInformation((ushort)0, "_", "_");  // Not found
                                                                         // We have no state information anymore. This is in effect if the that SkyQ Server is off. 
                         _initialisedBoxName = true;
+                    }
+                    if (_simplDevicePower)
+                    {
+                        _simplDevicePower = false;
                         TriggerPowerStateChangedEvent();
                      }
                     if (_timerStarted)
