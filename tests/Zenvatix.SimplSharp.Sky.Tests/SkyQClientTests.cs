@@ -130,17 +130,11 @@ namespace Zenvatix.SimplSharp.Sky.Tests
         [Fact]
         public void LossOfABoxInStandbyIsReported()
         {
-            var box = StartBox("Q112.000.21.00L");
-            try
+            WithBox("Q112.000.21.00L", box =>
             {
                 StartConnectedClient(0, 0).SendCmd(0);
                 WaitFor(() => box.ActiveStandby);
-            }
-            finally
-            {
-                box.Stop();
-            }
-
+            });
             WaitFor(() => Events.Contains("found 0 _ _"), 12);
         }
 
