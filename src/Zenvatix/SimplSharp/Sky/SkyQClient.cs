@@ -271,8 +271,8 @@ namespace Zenvatix.SimplSharp.Sky
             {
                 _cCriticalSecPollSky.Enter();
                 var client = new SkyHttpClient(_simplDeviceIp, 9006);
-                var reponse = client.Get("as/system/information");
-                if (reponse == null)
+                var response = client.Get("as/system/information");
+                if (response == null)
                 {
                     if (_skyMonitor.Connected)
                     {
@@ -307,24 +307,24 @@ namespace Zenvatix.SimplSharp.Sky
 
                 if (_initialisedBoxName)
                 {
-                    FireDeviceInformation((ushort)1, reponse.modelNumber, reponse.serialNumber);  // Found
+                    FireDeviceInformation((ushort)1, response.modelNumber, response.serialNumber);  // Found
                     _initialisedBoxName = false;
                 }
 
-                if (_simplDevicePower == reponse.activeStandby)
+                if (_simplDevicePower == response.activeStandby)
                 {
-                    _simplDevicePower = !reponse.activeStandby;
+                    _simplDevicePower = !response.activeStandby;
                     TriggerPowerStateChangedEvent();
                 }
 
                 if (!_skyMonitor.Connected)
                 {
-                    SetPort(this.GetPortNumberFromResponse(reponse));
+                    SetPort(this.GetPortNumberFromResponse(response));
                     if (_skyMonitor.Start())
                     {
                         _skyMonitor.Connect(true);
-                        FireDeviceInformation((ushort)1, reponse.modelNumber, reponse.serialNumber);  // Found
-                        _simplDevicePower = !reponse.activeStandby;
+                        FireDeviceInformation((ushort)1, response.modelNumber, response.serialNumber);  // Found
+                        _simplDevicePower = !response.activeStandby;
                         TriggerPowerStateChangedEvent();
                     }
                 }
