@@ -49,8 +49,8 @@ namespace Zenvatix.SimplSharp.Sky
         private readonly CCriticalSection _cCriticalSecSkySend = new CCriticalSection();
         private readonly CCriticalSection _cCriticalSecPollSky = new CCriticalSection();
         private bool _initialisedBoxName = true;
-        private SkyConnection _skyMonitor;
-        private KeyRepeater _skyState;
+        private SkyConnection _skyConnection;
+        private KeyRepeater _keyRepeater;
         private string _simplDeviceIp;
         private bool _simplDevicePower;
         private CTimer _timerPollSky;
@@ -83,7 +83,7 @@ namespace Zenvatix.SimplSharp.Sky
         /// </summary>
         public ushort IsCommunicationOk()
         { 
-            return _skyMonitor.Connected ? (ushort)1 : (ushort)0;
+            return _skyConnection.Connected ? (ushort)1 : (ushort)0;
         }
 
         public ushort PowerIsOn => _simplDevicePower? (ushort)1 : (ushort)0;
@@ -102,9 +102,9 @@ namespace Zenvatix.SimplSharp.Sky
             if (!LicensingStarted)
             {
                 _simplDeviceIp = ipAddress.ToString();
-                _skyMonitor = new SkyConnection();
-                _skyMonitor.Start(_simplDeviceIp, 49160);
-                _skyState = new KeyRepeater(_skyMonitor, holdTime, repeatPeriod);
+                _skyConnection = new SkyConnection();
+                _skyConnection.Start(_simplDeviceIp, 49160);
+                _keyRepeater = new KeyRepeater(_skyConnection, holdTime, repeatPeriod);
 
                 if (
                     !LicenceVerifier.VerifyLicence("Sky", "LICENCE_SALT_PLACEHOLDER", licence.ToString(), true))
@@ -161,7 +161,7 @@ namespace Zenvatix.SimplSharp.Sky
 
         public void SendCmd(ushort cmd)
         {
-            if (_skyState != null)
+            if (_keyRepeater != null)
             {
                 SendSkyQCommand((SkyRemoteKey)cmd);
             }
@@ -189,7 +189,7 @@ namespace Zenvatix.SimplSharp.Sky
                 try
                 {
                     _cCriticalSecSkySend.Enter();
-                    _skyState.SendCommand(skyCmd);
+                    _keyRepeater.SendCommand(skyCmd);
                     sent = true;
                 }
                 catch (Exception ex)
@@ -274,10 +274,10 @@ namespace Zenvatix.SimplSharp.Sky
                 var response = client.Get("as/system/information");
                 if (response == null)
                 {
-                    if (_skyMonitor.Connected)
+                    if (_skyConnection.Connected)
                     {
-                        _skyMonitor.Connect(false);
-                        _skyMonitor.Disconnect();
+                        _skyConnection.Connect(false);
+                        _skyConnection.Disconnect();
 
                         const string disconnected = "Zenvatix.Simpl.SkyQ Client: Disconnected from server.";
                         ErrorLog.Warn(disconnected);
@@ -317,12 +317,12 @@ namespace Zenvatix.SimplSharp.Sky
                     TriggerPowerStateChangedEvent();
                 }
 
-                if (!_skyMonitor.Connected)
+                if (!_skyConnection.Connected)
                 {
                     SetPort(this.GetPortNumberFromResponse(response));
-                    if (_skyMonitor.Start())
+                    if (_skyConnection.Start())
                     {
-                        _skyMonitor.Connect(true);
+                        _skyConnection.Connect(true);
                         FireDeviceInformation((ushort)1, response.modelNumber, response.serialNumber);  // Found
                         _simplDevicePower = !response.activeStandby;
                         TriggerPowerStateChangedEvent();
@@ -367,8 +367,8 @@ namespace Zenvatix.SimplSharp.Sky
 
         private void SetPort(int port)
         {
-            if (_skyMonitor.Port != port)
-                _skyMonitor.Port = port;
+            if (_skyConnection.Port != port)
+                _skyConnection.Port = port;
 
         }
     }
