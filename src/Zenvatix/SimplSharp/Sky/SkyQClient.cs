@@ -220,17 +220,17 @@ namespace Zenvatix.SimplSharp.Sky
                 HandleSkyStateInformation((ushort)deviceFound, skyQmodelNum, skyQserialNum);
         }
 
-        private short GetPort(SkyApiResponse apiResponse)
+        private short GetModelDigits(SkyApiResponse apiResponse)
         {
             if (apiResponse != null)
             {
                 //get the model number from the response
-                string allDigitsModel = apiResponse.modelNumber;
-                int dotIndex = allDigitsModel.IndexOf(".");
+                string modelNumber = apiResponse.modelNumber;
+                int dotIndex = modelNumber.IndexOf(".");
                 if (dotIndex > 0)
                 {
                     //get the digits between the first character and the dot
-                    return Convert.ToInt16(allDigitsModel.Substring(1, dotIndex-1));
+                    return Convert.ToInt16(modelNumber.Substring(1, dotIndex-1));
                 }
             }
             return -1;
@@ -240,14 +240,12 @@ namespace Zenvatix.SimplSharp.Sky
         {
             //Try to get the digits from the model number to pick the port. Otherwise use the default
             int port = 49160;
-            int intStr = 1;
             try
             {
-                var mostSignificantDigits = this.GetPort(apiResponse);
-                intStr = mostSignificantDigits;
-                if (intStr > 0)
+                var mostSignificantDigits = GetModelDigits(apiResponse);
+                if (mostSignificantDigits > 0)
                 {
-                    if (intStr < 60)
+                    if (mostSignificantDigits < 60)
                     {
                          port = 5900;
                     }
@@ -319,7 +317,7 @@ namespace Zenvatix.SimplSharp.Sky
 
                 if (!_skyConnection.Connected)
                 {
-                    SetPort(this.GetPortNumberFromResponse(response));
+                    SetPort(GetPortNumberFromResponse(response));
                     if (_skyConnection.Start())
                     {
                         _skyConnection.Connect(true);
