@@ -168,9 +168,8 @@ namespace Zenvatix.SimplSharp.Sky
         }
 
         //Private methods
-        private void SendSkyQCommand(object cmd)
+        private void SendSkyQCommand(SkyRemoteKey skyCmd)
         {
-            var skyCmd = (SkyRemoteKey)cmd;
             if (TrialMode)
             {
                 IsCommunicationOk();
@@ -217,7 +216,7 @@ namespace Zenvatix.SimplSharp.Sky
         private void FireDeviceInformation(ushort deviceFound, SimplSharpString skyQmodelNum, SimplSharpString skyQserialNum)
         {
             if (HandleSkyStateInformation != null)
-                HandleSkyStateInformation((ushort)deviceFound, skyQmodelNum, skyQserialNum);
+                HandleSkyStateInformation(deviceFound, skyQmodelNum, skyQserialNum);
         }
 
         private short GetModelDigits(SkyApiResponse apiResponse)
@@ -282,8 +281,8 @@ namespace Zenvatix.SimplSharp.Sky
                     }
                     if (!_initialisedBoxName)
                     {
-                        FireDeviceInformation((ushort)0, "_", "_");  // Not found
-                                                                        // We have no state information anymore. This is in effect if the that SkyQ Server is off. 
+                        FireDeviceInformation(0, "_", "_");  // Not found
+                                                             // We have no state information anymore. This is in effect if the SkyQ Server is off.
                         _initialisedBoxName = true;
                     }
                     if (_simplDevicePower)
@@ -305,7 +304,7 @@ namespace Zenvatix.SimplSharp.Sky
 
                 if (_initialisedBoxName)
                 {
-                    FireDeviceInformation((ushort)1, response.modelNumber, response.serialNumber);  // Found
+                    FireDeviceInformation(1, response.modelNumber, response.serialNumber);  // Found
                     _initialisedBoxName = false;
                 }
 
@@ -321,7 +320,7 @@ namespace Zenvatix.SimplSharp.Sky
                     if (_skyConnection.Start())
                     {
                         _skyConnection.Connect(true);
-                        FireDeviceInformation((ushort)1, response.modelNumber, response.serialNumber);  // Found
+                        FireDeviceInformation(1, response.modelNumber, response.serialNumber);  // Found
                         _simplDevicePower = !response.activeStandby;
                         TriggerPowerStateChangedEvent();
                     }
